@@ -68,8 +68,8 @@ public sealed class HtmlPrinter : IDisposable
             var port = key?.GetValue("Port") as string;
             if (string.IsNullOrWhiteSpace(port)) return false;
             // "USB007", "LPT1:", "nul:", "PORTPROMPT:" and friends are local.
-            return !port.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                       .Any(p => LocalPort.IsMatch(p));
+            return !port.Split(',', StringSplitOptions.RemoveEmptyEntries)
+                       .Any(p => LocalPort.IsMatch(p.Trim()));
         }
         catch { return false; }
     }

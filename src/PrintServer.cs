@@ -348,7 +348,7 @@ public sealed class PrintServer
 
                 case ("GET", "/printers"):
                     await Write(res, 200, new {
-                        all = HtmlPrinter.InstalledPrinters().Select(p => new { name = p.Name, networked = p.Network }),
+                        all = HtmlPrinter.InstalledPrinters().Select(p => new { name = p.Name, networked = HtmlPrinter.IsNetworkQueue(p.Name) }),
                         @default = settings.DefaultPrinter,
                     }, origin);
                     break;

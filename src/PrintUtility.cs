@@ -51,7 +51,7 @@ public sealed class RawPrinting
                     Html = job.Html, PrinterName = p.Address, Copies = job.Copies,
                     Paper = physical?.HeightMm > 0 ? physical : null, Title = job.Title,
                     Duplex = p.Duplex,
-                });
+                }, null);
                 return;
             }
 

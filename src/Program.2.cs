@@ -132,7 +132,7 @@ internal sealed class TrayContext : ApplicationContext
         if (held is null || held >= Updater.Current) return false;
         Log.Write($"port {_settings.Port} held by older {held.ToString(3)} ({ex.Message}) — closing it");
         // Nothing was closed, so retrying the bind would only fail again.
-        if (SelfInstall.CloseOthers(force: false, keepVersion: Updater.Current) == 0) return false;
+        if (SelfInstall.CloseOthers(keepInstalled: true, newest: Updater.Current) == 0) return false;
         // Gives the closed copy time to release the socket before the retry.
         System.Threading.Thread.Sleep(1_200);
         return true;
@@ -280,7 +280,7 @@ internal sealed class TrayContext : ApplicationContext
         var check = new ToolStripMenuItem("Check for updates now");
         check.Click += async (_, _) =>
         {
-            var msg = await _updater.CheckAndApplyAsync(force: false);
+            var msg = await _updater.CheckAndApplyAsync(silent: false);
             if (!string.IsNullOrEmpty(msg)) _tray.ShowBalloonTip(3000, "FenneRa Print Utility", msg, ToolTipIcon.Info);
         };
         menu.Items.Add(check);

@@ -184,7 +184,7 @@ public sealed class Sharing
 			if (p is null || !p.Shared) return;
 			try
 			{
-				await using var s = c.GetStream();
+				using var s = c.GetStream();
 				using var ms = new MemoryStream();
 				var buf = new byte[65536];
 				while (true)
@@ -248,7 +248,7 @@ public sealed class Sharing
 		var host = colon > 0 ? address[..colon] : address;
 		var port = colon > 0 && int.TryParse(address[(colon + 1)..], out var pp) ? pp : FirstPort;
 		using var c = await Task.Run(() => Transports.Connect(host, port, 5000));
-		await using var s = c.GetStream();
+		using var s = c.GetStream();
 
 		var bytes = Encoding.UTF8.GetBytes(HtmlMark + JsonSerializer.Serialize(job,
 			new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase }));
