@@ -80,7 +80,7 @@ public static class Transports
             device.Write(bytes, 0, bytes.Length);
             return;
         }
-        using var file = new FileStream(address, FileMode.Open, FileAccess.Write);
+        using var file = new FileStream(address, FileMode.Truncate, FileAccess.Write);
         file.Write(bytes, 0, bytes.Length);
     }
 
