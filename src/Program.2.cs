@@ -318,7 +318,9 @@ internal sealed class TrayContext : ApplicationContext
         _tray.Visible = false;
         _tray.Dispose();
         _printer.Dispose();
-        ExitThread();
+        // A copy that stands down does so from the constructor, before any message loop runs that
+        // ExitThread could end.
+        if (Application.MessageLoop) ExitThread(); else Environment.Exit(0);
     }
 }
 

@@ -69,7 +69,9 @@ public sealed class Updater
         first.Tick += async (_, _) => { first.Stop(); first.Dispose(); if (_settings().AutoUpdate) await CheckAndApplyAsync(silent: true); };
         first.Start();
     }
-    public static Version Current => typeof(Updater).Assembly.GetName().Version ?? new Version(0, 0, 0);
+    /// <summary>Three parts, like every version it is compared with (/ping, the manifest, a file's
+    /// version), since 2.5.0.0 would count as newer than 2.5.0.</summary>
+    public static Version Current => typeof(Updater).Assembly.GetName().Version is { } v ? new Version(v.Major, v.Minor, v.Build) : new Version(0, 0, 0);
 
     /// <summary>Reads the manifest; null when it cannot be fetched or read.</summary>
     public async Task<Manifest?> FetchManifestAsync()

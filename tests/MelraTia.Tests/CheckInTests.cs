@@ -15,11 +15,8 @@ public sealed class FenneRaServer : IDisposable
 
     public FenneRaServer()
     {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent!;
         var port = App.FreePort();
-        _process = Process.Start(new ProcessStartInfo("dotnet",
-            $"\"{Path.Combine(dir.FullName, "stubs/server/bin/Debug/net10.0/FenneRaServer.dll")}\" --urls http://127.0.0.1:{port}") { UseShellExecute = false })!;
+        _process = Repo.Start("dotnet", $"\"{Path.Combine(Repo.Root, "stubs/server/bin/Debug/net10.0/FenneRaServer.dll")}\" --urls http://127.0.0.1:{port}");
         _http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") };
         Api = $"http://127.0.0.1:{port}/api";
         Wait.For(() => { try { return _http.GetAsync("operator/keys/none").Result.StatusCode.ToString(); } catch { return null; } }, "the FenneRa server");
