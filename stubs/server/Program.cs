@@ -28,7 +28,7 @@ app.MapPost("/api/devices/heartbeat", async (HttpRequest req) =>
         var results = new JsonObject();
         if (d.HasCounter) results["counter"] = d.Counter?.DeepClone();
         var s = Live(key);
-        results["nextInSec"] = s is null ? d.NextInSec : 5;
+        results["nextInSec"] = s is null ? 60 : 5;
         if (s is not null)
         {
             // A watch asks for one more frame on every knock until the last one is in.
@@ -99,7 +99,7 @@ app.MapPost("/api/devices/support/sessions/{id}/log", async (HttpRequest req, st
 // ── the operator's own routes (stand-in only) ──
 
 // Gives a key, or changes it: "counter" present sets it (an object, or null to unbind); absent
-// leaves the answer without one. "nextInSec" sets the pace.
+// leaves the answer without one.
 app.MapPost("/operator/keys/{key}", async (HttpRequest req, string key) =>
 {
     var body = await Body(req);
@@ -107,7 +107,6 @@ app.MapPost("/operator/keys/{key}", async (HttpRequest req, string key) =>
     {
         var d = devices.TryGetValue(key, out var known) ? known : devices[key] = new Device();
         if (body.ContainsKey("counter")) { d.HasCounter = true; d.Counter = body["counter"]?.DeepClone(); }
-        if (body["nextInSec"] is { } pace) d.NextInSec = (int)pace;
         return Results.Json(new { ok = true });
     }
 });
@@ -130,9 +129,9 @@ app.MapGet("/operator/sessions/{id}", (string id) =>
         if (!sessions.TryGetValue(id, out var s)) return Results.NotFound();
         return Results.Json(new
         {
-            s.Code, live = s.Live, s.Technician, s.Watching, commands = s.Commands.Select(c => c.Id),
-            shots = s.Shots.Select(x => new { x.CommandId, x.Index, x.Width, x.Height, bytes = x.Jpeg.Length, jpeg = x.Jpeg.Length > 2 && x.Jpeg[0] == 0xFF && x.Jpeg[1] == 0xD8 }),
-            logs = s.Logs,
+            s.Code, live = s.Live, s.Technician, s.Watching, commands = s.Commands.Select(c => c.Id).ToList(),
+            shots = s.Shots.Select(x => new { x.CommandId, x.Index, x.Width, x.Height, bytes = x.Jpeg.Length, jpeg = x.Jpeg.Length > 2 && x.Jpeg[0] == 0xFF && x.Jpeg[1] == 0xD8 }).ToList(),
+            logs = s.Logs.ToList(),
         });
     }
 });
@@ -160,7 +159,6 @@ sealed class Device
 {
     public bool HasCounter;
     public JsonNode? Counter;
-    public int NextInSec = 60;
     public List<JsonObject> Heartbeats { get; } = [];
 }
 
