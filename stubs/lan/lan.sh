@@ -41,6 +41,7 @@ done
 ip -n fennera-a addr add 203.0.113.1/24 dev eth0
 ip -n fennera-c addr add 203.0.113.5/24 dev eth0
 
+mkdir -p /usr/share/FenneRa
 for h in a b; do
   mkdir -p "$lan/$h/share/PrintUtility"
   printf '{ "AutoStart": false, "AutoUpdate": false }\n' > "$lan/$h/share/PrintUtility/settings.json"
