@@ -8,6 +8,6 @@ stubs/setup.sh
 dotnet build stubs/server -nologo -v q
 dotnet build stubs/updates -nologo -v q
 for v in 2.4.0 2.6.0; do dotnet build src -nologo -v q -p:Version=$v -p:OutputPath=bin/$v/ -p:IntermediateOutputPath=obj/$v/; done
-export PATH="$PWD/stubs/bin:$PATH"
+export PATH="$PWD/stubs/schtasks:$PATH"
 export LD_PRELOAD=/usr/local/lib/fennera-ptyserial.so
 exec xvfb-run -a -s "-screen 0 1280x1024x24" dotnet test tests/MelraTia.Tests "$@"
