@@ -196,7 +196,8 @@ public sealed class CheckInTests(App app, FenneRaServer server) : IClassFixture<
             await Ping(p => p["support"] is not null);
             await stop();
             await Until(async () => (bool)(await server.Call("GET", "/operator/sessions/" + session))!["live"]! ? null : "", "the session to end");
-            Assert.Null(support.Current);
+            // A knock already on its way may still bring the session back once; the next one ends it.
+            await Until(() => Task.FromResult(support.Current is null ? "" : null), "the session to end here");
         }
     }
 
