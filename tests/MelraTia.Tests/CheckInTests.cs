@@ -47,15 +47,8 @@ public sealed class CheckInTests(App app, FenneRaServer server) : IClassFixture<
         await app.Send("POST", "/settings", """{"accessKey":"","apiBase":""}""");
     }
 
-    private static async Task<T> Until<T>(Func<Task<T?>> answer, string what) where T : class
-    {
-        for (var until = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < until; await Task.Delay(100))
-            if (await answer() is { } a) return a;
-        throw new TimeoutException("waited in vain for " + what);
-    }
-
     private async Task<JsonNode> Ping(Func<JsonNode, bool> when)
-        => await Until(async () => (await app.Send("GET", "/ping")).Body is var b && when(b) ? b : null, "the ping");
+        => await Wait.Until(async () => (await app.Send("GET", "/ping")).Body is var b && when(b) ? b : null, "the ping");
 
     private async Task Register(string key, string server_json = "{}")
     {
@@ -72,12 +65,12 @@ public sealed class CheckInTests(App app, FenneRaServer server) : IClassFixture<
         await Register("k-counter", """{"counter":{"id":"c9","name":"Till 2","storeId":"s1","storeName":"Main"}}""");
         var ping = await Ping(p => p["counter"] is not null);
         Assert.Equal(("c9", true), ((string?)ping["counter"]!["counterId"], (bool)ping["registered"]!));
-        await Until(async () => await Text("_counterLine") == "Counter: Till 2 · Main" ? "" : null, "the tray's counter line");
+        await Wait.Until(async () => await Text("_counterLine") == "Counter: Till 2 · Main" ? "" : null, "the tray's counter line");
         Assert.Equal("Online", await Text("_onlineLine"));
 
         await server.Call("POST", "/operator/keys/k-counter", """{"counter":{"id":"c9","name":"Till 3"}}""");
         await app.Send("POST", "/support/wake", "");
-        await Until(() => Task.FromResult(UtilitySettings.Load().Counter?.Name == "Till 3" ? "" : null), "the new name in settings.json");
+        await Wait.Until(() => Task.FromResult(UtilitySettings.Load().Counter?.Name == "Till 3" ? "" : null), "the new name in settings.json");
         Assert.Equal("Main", UtilitySettings.Load().Counter.StoreName);
 
         await server.Call("POST", "/operator/keys/k-counter", """{"counter":null}""");
@@ -140,7 +133,7 @@ public sealed class CheckInTests(App app, FenneRaServer server) : IClassFixture<
         await app.OnUi(() => { app.Field<ToolStripMenuItem>("_supportStart").PerformClick(); return Task.FromResult(0); });
         var code = (string)(await Ping(p => p["support"] is not null))["support"]!["code"]!;
         var session = (string)(await server.Call("GET", "/operator/keys/k-support"))!["session"]!;
-        var window = await Until(() => Task.FromResult(typeof(SupportAgent).GetField("_window", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(app.Field<SupportAgent>("_support")) as Form), "the support window");
+        var window = await Wait.Until(() => Task.FromResult(typeof(SupportAgent).GetField("_window", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(app.Field<SupportAgent>("_support")) as Form), "the support window");
         Assert.Contains(await app.OnUi(() => Task.FromResult(window.Controls.Cast<Control>().Select(c => c.Text).ToList())), t => t == "Code " + code);
 
         await server.Call("POST", "/operator/sessions/" + session, """{"technician":"Anna Berg","watching":true}""");
@@ -159,7 +152,7 @@ public sealed class CheckInTests(App app, FenneRaServer server) : IClassFixture<
         await server.Call("POST", "/operator/sessions/" + session, """{"kind":"LOG"}""");
         await app.Send("POST", "/support/wake", "");
 
-        var state = await Until(async () => await server.Call("GET", "/operator/sessions/" + session) is { } st && st["logs"]!.AsArray().Count == 1 && st["shots"]!.AsArray().Count == 1 ? st : null, "the uploads");
+        var state = await Wait.Until(async () => await server.Call("GET", "/operator/sessions/" + session) is { } st && st["logs"]!.AsArray().Count == 1 && st["shots"]!.AsArray().Count == 1 ? st : null, "the uploads");
         var shot = state["shots"]![0]!;
         Assert.Equal(("c1", 1280, 1024, true), ((string?)shot["commandId"], (int)shot["width"]!, (int)shot["height"]!, (bool)shot["jpeg"]!));
         var log = state["logs"]![0]!;
@@ -170,7 +163,7 @@ public sealed class CheckInTests(App app, FenneRaServer server) : IClassFixture<
         var knocks = (int)(await server.Call("GET", "/operator/keys/k-commands"))!["heartbeats"]!;
         await server.Call("POST", "/operator/sessions/" + session, """{"kind":"SHOT","id":"c1"}""");
         await app.Send("POST", "/support/wake", "");
-        await Until(async () => (int)(await server.Call("GET", "/operator/keys/k-commands"))!["heartbeats"]! > knocks + 1 ? "" : null, "two more knocks");
+        await Wait.Until(async () => (int)(await server.Call("GET", "/operator/keys/k-commands"))!["heartbeats"]! > knocks + 1 ? "" : null, "two more knocks");
         Assert.Single((await server.Call("GET", "/operator/sessions/" + session))!["shots"]!.AsArray());
     }
 
@@ -195,9 +188,9 @@ public sealed class CheckInTests(App app, FenneRaServer server) : IClassFixture<
             var session = (string)(await app.Send("POST", "/support/start", "")).Body["sessionId"]!;
             await Ping(p => p["support"] is not null);
             await stop();
-            await Until(async () => (bool)(await server.Call("GET", "/operator/sessions/" + session))!["live"]! ? null : "", "the session to end");
+            await Wait.Until(async () => (bool)(await server.Call("GET", "/operator/sessions/" + session))!["live"]! ? null : "", "the session to end");
             // A knock already on its way may still bring the session back once; the next one ends it.
-            await Until(() => Task.FromResult(support.Current is null ? "" : null), "the session to end here");
+            await Wait.Until(() => Task.FromResult(support.Current is null ? "" : null), "the session to end here");
         }
     }
 
@@ -213,7 +206,7 @@ public sealed class CheckInTests(App app, FenneRaServer server) : IClassFixture<
 
         using var answer = JsonDocument.Parse($$"""{"sessionId":"{{session.SessionId}}","code":"{{session.Code}}","commands":[{"id":"late","kind":"SHOT"}]}""");
         agent.Apply(answer.RootElement.Clone());
-        await Until(() => Task.FromResult(agent.Current is null ? "" : null), "the session to be taken down");
+        await Wait.Until(() => Task.FromResult(agent.Current is null ? "" : null), "the session to be taken down");
         Assert.Contains("support: screenshot refused — This support session is over.", File.ReadAllText(UtilitySettings.LogPath));
     }
 }

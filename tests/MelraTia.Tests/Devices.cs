@@ -7,16 +7,15 @@ namespace FenneRa.PrintUtility.Tests;
 internal static class Wait
 {
     /// <summary>Polls until the answer is not null, for at most 30 s.</summary>
-    public static T For<T>(Func<T?> answer, string what) where T : class
+    public static async Task<T> Until<T>(Func<Task<T?>> answer, string what) where T : class
     {
-        var until = DateTime.UtcNow.AddSeconds(30);
-        while (true)
-        {
-            if (answer() is { } a) return a;
-            if (DateTime.UtcNow > until) throw new TimeoutException("waited in vain for " + what);
-            Thread.Sleep(100);
-        }
+        for (var until = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < until; await Task.Delay(100))
+            if (await answer() is { } a) return a;
+        throw new TimeoutException("waited in vain for " + what);
     }
+
+    public static T For<T>(Func<T?> answer, string what) where T : class
+        => Until(() => Task.FromResult(answer()), what).GetAwaiter().GetResult();
 
     public static async Task<T> Within<T>(Task<T> task, int seconds = 30)
         => await Task.WhenAny(task, Task.Delay(seconds * 1000)) == task ? await task : throw new TimeoutException();
