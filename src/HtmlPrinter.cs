@@ -74,6 +74,18 @@ public sealed class HtmlPrinter : IDisposable
         catch { return false; }
     }
 
+    /// <summary>True when the queue is set to "use printer offline" (PRINTER_ATTRIBUTE_WORK_OFFLINE).</summary>
+    public static bool IsOffline(string name)
+    {
+        try
+        {
+            using var key = Registry.LocalMachine.OpenSubKey(
+                @"SYSTEM\CurrentControlSet\Control\Print\Printers\" + name);
+            return key?.GetValue("Attributes") is int attributes && (attributes & 0x400) != 0;
+        }
+        catch { return false; }
+    }
+
     /// <summary>For the dialog: true yes / false no / null when unknown.</summary>
     public static bool? CanDuplex(string name)
     {

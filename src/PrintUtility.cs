@@ -153,11 +153,11 @@ public static class Discovery
         var drivers = new List<object>();
         try
         {
-            foreach (var (name, offline) in HtmlPrinter.InstalledPrinters())
+            foreach (var (name, _) in HtmlPrinter.InstalledPrinters())
                 drivers.Add(new
                 {
                     transport = "spooler", address = name, name,
-                    offline, language = KnownVendors.LanguageFor("", name),
+                    offline = HtmlPrinter.IsOffline(name), language = KnownVendors.LanguageFor("", name),
                     duplex = HtmlPrinter.CanDuplex(name),
                 });
         }

@@ -94,9 +94,9 @@ public sealed class PrintingTests(App app) : IAsyncLifetime
     {
         var (status, body) = await app.Send("GET", "/devices");
         Assert.Equal(200, status);
-        var drivers = body["devices"]!["drivers"]!.AsArray().Select(d => (string)d!["address"]!).ToList();
-        Assert.Contains("Office_A4", drivers);
-        Assert.Contains("Receipt_Raw", drivers);
+        var drivers = body["devices"]!["drivers"]!.AsArray().ToDictionary(d => (string)d!["address"]!, d => (bool)d!["offline"]!);
+        Assert.False(drivers["Office_A4"]);
+        Assert.False(drivers["Receipt_Raw"]);
         Assert.Empty(body["devices"]!["raw"]!.AsArray());
         Assert.All(body["devices"]!["ports"]!.AsArray(), p => Assert.Equal("com", (string?)p!["transport"]));
         Assert.Contains("usb discovery: ", File.ReadAllText(UtilitySettings.LogPath));
