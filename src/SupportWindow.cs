@@ -16,6 +16,7 @@ internal sealed class SupportWindow : Form
     private readonly Label _code;
     private readonly Label _who;
     private readonly Label _times;
+    private readonly Button _stop;
 
     public SupportWindow(Action stop)
     {
@@ -35,7 +36,7 @@ internal sealed class SupportWindow : Form
         _who = new Label { ForeColor = Ink, Location = new Point(26, 110), Size = new Size(370, 22) };
         _times = new Label { ForeColor = Dim, Location = new Point(26, 136), Size = new Size(370, 44) };
 
-        var stopButton = new Button
+        _stop = new Button
         {
             Text = "Stop",
             Location = new Point(312, 186),
@@ -44,10 +45,10 @@ internal sealed class SupportWindow : Form
             BackColor = Red,
             ForeColor = Color.White,
         };
-        stopButton.FlatAppearance.BorderSize = 0;
-        stopButton.Click += (_, _) => stop();
+        _stop.FlatAppearance.BorderSize = 0;
+        _stop.Click += (_, _) => stop();
 
-        Controls.AddRange(new Control[] { _title, _code, _who, _times, stopButton });
+        Controls.AddRange(new Control[] { _title, _code, _who, _times, _stop });
     }
 
     /// <summary>Fills in the session and brings the window up.</summary>
@@ -61,6 +62,11 @@ internal sealed class SupportWindow : Form
             : "Read this code to FenneRa support.";
         _times.Text = $"The code runs out at {state.ExpiresAtUtc.ToLocalTime():hh:mm tt}."
             + (lastShotUtc is { } shot ? $"\nA picture last went out at {shot.ToLocalTime():hh:mm:ss tt}." : "\nNo picture has gone out yet.");
+        // A long name wraps the line about the technician; what sits below moves down with it.
+        _who.Height = Math.Max(22, TextRenderer.MeasureText(_who.Text, _who.Font, new Size(_who.Width, 0), TextFormatFlags.WordBreak).Height);
+        _times.Top = _who.Bottom + 4;
+        _stop.Top = _times.Bottom + 6;
+        ClientSize = new Size(420, _stop.Bottom + 14);
         Show();
         if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
         BringToFront();
