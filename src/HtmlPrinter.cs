@@ -63,8 +63,7 @@ public sealed class HtmlPrinter : IDisposable
         if (name.StartsWith(@"\\", StringComparison.Ordinal)) return true;          // UNC printers are always a share
         try
         {
-            using var key = Registry.LocalMachine.OpenSubKey(
-                @"SYSTEM\CurrentControlSet\Control\Print\Printers\" + name);
+            using var key = QueueKey(name);
             var port = key?.GetValue("Port") as string;
             if (string.IsNullOrWhiteSpace(port)) return false;
             // "USB007", "LPT1:", "nul:", "PORTPROMPT:" and friends are local.
@@ -74,13 +73,16 @@ public sealed class HtmlPrinter : IDisposable
         catch { return false; }
     }
 
+    /// <summary>The queue's own key, where Windows keeps its port and attributes; null when there is none.</summary>
+    private static RegistryKey? QueueKey(string name)
+        => Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Print\Printers\" + name);
+
     /// <summary>True when the queue is set to "use printer offline" (PRINTER_ATTRIBUTE_WORK_OFFLINE).</summary>
     public static bool IsOffline(string name)
     {
         try
         {
-            using var key = Registry.LocalMachine.OpenSubKey(
-                @"SYSTEM\CurrentControlSet\Control\Print\Printers\" + name);
+            using var key = QueueKey(name);
             return key?.GetValue("Attributes") is int attributes && (attributes & 0x400) != 0;
         }
         catch { return false; }

@@ -244,9 +244,7 @@ public sealed class Sharing
 	/// <summary>Pass a page to the copy that has the shared A4 printer, and wait for it to say whether it printed.</summary>
 	public static async Task SendHtmlAsync(string address, PrintJob job)
 	{
-		var colon = address.LastIndexOf(':');
-		var host = colon > 0 ? address[..colon] : address;
-		var port = colon > 0 && int.TryParse(address[(colon + 1)..], out var pp) ? pp : FirstPort;
+		var (host, port) = Transports.HostAndPort(address, FirstPort);
 		using var c = await Task.Run(() => Transports.Connect(host, port, 5000));
 		using var s = c.GetStream();
 

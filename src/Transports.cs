@@ -43,13 +43,18 @@ public static class Transports
         catch { c.Dispose(); throw; }
     }
 
+    /// <summary>"host" or "host:port"; <paramref name="defaultPort"/> when it names none.</summary>
+    public static (string Host, int Port) HostAndPort(string address, int defaultPort)
+    {
+        var colon = address.LastIndexOf(':');
+        return (colon > 0 ? address[..colon] : address, colon > 0 && int.TryParse(address[(colon + 1)..], out var p) ? p : defaultPort);
+    }
+
     /// <summary>"host" or "host:port". The send side is shut once the bytes are out, so a shared
     /// printer on another PC sees where the job ends.</summary>
     private static void Tcp(string address, byte[] bytes)
     {
-        var colon = address.LastIndexOf(':');
-        var host = colon > 0 ? address[..colon] : address;
-        var port = colon > 0 && int.TryParse(address[(colon + 1)..], out var p) ? p : RawPort;
+        var (host, port) = HostAndPort(address, RawPort);
         using var c = Connect(host, port, 5000);
         using var s = c.GetStream();
         s.Write(bytes, 0, bytes.Length);
