@@ -313,7 +313,7 @@ public sealed class Sharing
 	/// copy answers once, and says where to reach it.</summary>
 	public static async Task<List<object>> FindAsync(string ownInstallId)
 	{
-		var found = new Dictionary<string, object>();
+		var found = new Dictionary<string, Task<object>>();
 		using var udp = new UdpClient(new IPEndPoint(IPAddress.Any, 0)) { EnableBroadcast = true };
 		var ask = Encoding.ASCII.GetBytes(Ask);
 
@@ -340,17 +340,18 @@ public sealed class Sharing
 				var ip = r.RemoteEndPoint.Address.IsIPv4MappedToIPv6
 						? r.RemoteEndPoint.Address.MapToIPv4() : r.RemoteEndPoint.Address;
 				// a computer is found by its name where that name leads back to it: an address may change;
-				// the address is the fallback
-				var host = machine.Length > 0 && await ResolvesTo(machine, ip) ? machine : ip.ToString();
+				// the address is the fallback. The name is looked up while later answers are read, so a slow
+				// one leaves none of them unread.
+				var named = ResolvesTo(machine, ip);
 				var key = install.Length > 0 ? install : ip.ToString();   // install id wins — never conflate two shops
 
-				found[key] = new { machine, address = ip.ToString(), host,
-								   version = root.TryGetProperty("version", out var running) ? running.GetString() : null,
-								   printers = root.GetProperty("printers").Clone() };
+				var version = root.TryGetProperty("version", out var running) ? running.GetString() : null;
+				var printers = root.GetProperty("printers").Clone();
+				found[key] = Task.Run(async () => (object)new { machine, address = ip.ToString(), host = await named ? machine : ip.ToString(), version, printers });
 			}
 			catch (Exception e) { Log.Write($"find shared printers: a bad answer from {r.RemoteEndPoint}: {e.Message}"); }
 		}
-		return found.Values.ToList();
+		return (await Task.WhenAll(found.Values)).ToList();
 	}
 
 	/// <summary>Does this computer's name lead to that address? A lookup that takes longer than a second counts as no.</summary>

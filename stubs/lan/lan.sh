@@ -4,7 +4,7 @@
 # bridge of their own (fennera0) that reaches nothing else. Runs the command it is given while the
 # LAN is up, then takes it down (run as root, with a display):
 #   fennera-a  192.168.77.1 (and 203.0.113.1)  a copy of MelraTia.exe, the PC that shares
-#   fennera-b  192.168.77.2                    a copy of MelraTia.exe, the other PC
+#   fennera-b  192.168.77.2                    a copy of MelraTia.exe, the other PC (slow names)
 #   fennera-c  192.168.77.3 (and 203.0.113.5)  a raw printer: a listener on 9100
 #   fennera-d  192.168.77.4                    a sheet printer: a listener on 631, named over mDNS
 # Each copy runs on the runtime named MelraTia with a settings folder of its own, bound over
@@ -20,6 +20,7 @@ down() {
   for pid in $(cat "$lan"/*/pid 2>/dev/null); do kill "$pid" 2>/dev/null || true; done
   for h in a b c d; do ip netns del fennera-$h 2>/dev/null || true; done
   ip link del fennera0 2>/dev/null || true
+  rm -rf /etc/netns/fennera-b
 }
 down
 rm -rf "$lan"
@@ -40,6 +41,11 @@ for h in a b c d; do
 done
 ip -n fennera-a addr add 203.0.113.1/24 dev eth0
 ip -n fennera-c addr add 203.0.113.5/24 dev eth0
+
+# b asks a name server that no host holds (192.168.77.9), so a name that is not in /etc/hosts
+# resolves slowly, as on a LAN whose PCs' names lead nowhere
+mkdir -p /etc/netns/fennera-b
+echo 'nameserver 192.168.77.9' > /etc/netns/fennera-b/resolv.conf
 
 mkdir -p /usr/share/FenneRa
 for h in a b; do

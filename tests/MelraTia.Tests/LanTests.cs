@@ -124,13 +124,19 @@ public sealed class LanTests
     [Fact]
     public void TheOtherPcFindsWhatIsSharedButNotItsOwn()
     {
+        // Three more sharing PCs answer from c, named as nothing b's name server answers for: each
+        // name waits out its lookup, and none of them keeps the others unheard.
+        File.WriteAllLines(Path.Combine(Lan.Dir, "c/far.txt"), Enumerable.Range(1, 3).Select(n => $$"""{"installId":"far-{{n}}","machine":"till-{{n}}","printers":[]}"""));
+        using var far = Process.Start(new ProcessStartInfo("ip", $"netns exec fennera-c socat UDP-RECVFROM:{Sharing.DiscoveryPort},fork \"SYSTEM:while read l; do echo $l; sleep 0.1; done < {Lan.Dir}/c/far.txt\"") { UseShellExecute = false })!;
         _a.Share("found", $$"""{"name":"Front desk","transport":"usb","address":"{{_a.Folder}}/found.bin","language":"TSPL"}""");
         _b.Share("mine", $$"""{"name":"B's own","transport":"usb","address":"{{_b.Folder}}/mine.bin","language":"TSPL"}""");
 
         var found = _b.Send("GET", "/network/printers").Body["found"]!.AsArray();
-        var pc = Assert.Single(found)!;
-        Assert.Equal("192.168.77.1", (string?)pc["address"]);
+        far.Kill();
+        Assert.Equal(["192.168.77.3", "192.168.77.3", "192.168.77.3"], found.Where(f => ((string?)f!["machine"])!.StartsWith("till-")).Select(f => (string?)f!["host"]));
+        var pc = Assert.Single(found, f => (string?)f!["address"] == "192.168.77.1")!;
         Assert.Contains("Front desk", pc["printers"]!.AsArray().Select(p => (string?)p!["name"]));
+        Assert.Equal(4, found.Count);
     }
 
     [Fact]
