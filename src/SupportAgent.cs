@@ -385,9 +385,9 @@ public sealed class SupportAgent
 
         Log.Write($"support: screenshot ({shots.Count} screen{(shots.Count == 1 ? "" : "s")}, {shots.Sum(x => x.Jpeg.Length) / 1024} KB) sent to {who}{(watching ? " (watch)" : "")}");
         Changed?.Invoke();
-        // Current may have been cleared or replaced while the upload ran; the command's own state
-        // is the fallback.
-        _ui.Post(_ => _window?.Show(Current ?? s, _lastShotUtc), null);
+        // Current may have been cleared or replaced while the upload ran; a session that ended
+        // meanwhile keeps its window hidden.
+        _ui.Post(_ => { if (Current is { } now) _window?.Show(now, _lastShotUtc); }, null);
     }
 
     private async Task LogAsync(State s, string commandId)

@@ -195,7 +195,7 @@ public sealed class CheckInTests(App app, FenneRaServer server) : IClassFixture<
     }
 
     [Fact]
-    public async Task AShotTheServerRefusesWith409TakesTheSessionDown()
+    public async Task AShotTheServerRefusesWith409TakesTheSessionDownAndOneThatEndedHereKeepsItsWindowHidden()
     {
         await server.Call("POST", "/operator/keys/k-409", "{}");
         var s = new UtilitySettings { AccessKey = "k-409", ApiBase = server.Api };
@@ -208,5 +208,16 @@ public sealed class CheckInTests(App app, FenneRaServer server) : IClassFixture<
         agent.Apply(answer.RootElement.Clone());
         await Wait.Until(() => Task.FromResult(agent.Current is null ? "" : null), "the session to be taken down");
         Assert.Contains("support: screenshot refused — This support session is over.", File.ReadAllText(UtilitySettings.LogPath));
+
+        // The session ends here while its shot goes up: the shot still lands, the window stays down.
+        Assert.Null(await agent.StartAsync());
+        session = agent.Current!;
+        using var during = JsonDocument.Parse($$"""{"sessionId":"{{session.SessionId}}","code":"{{session.Code}}","commands":[{"id":"during","kind":"SHOT"}]}""");
+        agent.Apply(during.RootElement.Clone());
+        agent.Apply(null);
+        await Wait.Until(async () => (await server.Call("GET", "/operator/sessions/" + session.SessionId))!["shots"]!.AsArray().Count == 1 ? "" : null, "the shot");
+        await Task.Delay(500);
+        var window = (Form)typeof(SupportAgent).GetField("_window", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(agent)!;
+        Assert.False(await app.OnUi(() => Task.FromResult(window.Visible)));
     }
 }
