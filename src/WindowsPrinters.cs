@@ -16,7 +16,7 @@ public static class WindowsPrinters
         ? cleaned[..Math.Min(cleaned.Length, 60)] : "Network printer";
 
     /// <summary>A printer already on this Windows for <paramref name="ip"/> or with this name — the
-    /// address is matched against each printer's port in the registry.</summary>
+    /// address is matched, whole, against each printer's port in the registry.</summary>
     public static string? Existing(string ip, string name)
     {
         var installed = HtmlPrinter.InstalledPrinters().Select(p => p.Name).ToList();
@@ -27,7 +27,7 @@ public static class WindowsPrinters
             try
             {
                 using var k = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Print\Printers\" + n);
-                if ((k?.GetValue("Port") as string ?? "").Contains(ip, StringComparison.OrdinalIgnoreCase)) return n;
+                if (Regex.IsMatch(k?.GetValue("Port") as string ?? "", $@"(?<![\da-f.]){Regex.Escape(ip)}(?![\da-f.])", RegexOptions.IgnoreCase)) return n;
             }
             catch { }
         }

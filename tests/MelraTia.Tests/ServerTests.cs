@@ -77,10 +77,10 @@ public sealed class ServerTests(App app)
     }
 
     [Fact]
-    public async Task PrintersSayWhichQueuesGoOutOverTheNetwork()
+    public async Task PrintersSayWhichQueuesGoOutOverTheNetworkAndAnAddressFindsOnlyItsOwnQueue()
     {
         const string key = @"SYSTEM\CurrentControlSet\Control\Print\Printers\";
-        using (var k = Registry.LocalMachine.CreateSubKey(key + "Office_A4")) k.SetValue("Port", "IP_10.1.2.3");
+        using (var k = Registry.LocalMachine.CreateSubKey(key + "Office_A4")) k.SetValue("Port", "IP_10.1.2.34");
         using (var k = Registry.LocalMachine.CreateSubKey(key + "Receipt_Raw")) k.SetValue("Port", " nul:, USB001");
         try
         {
@@ -88,6 +88,13 @@ public sealed class ServerTests(App app)
             var all = body["all"]!.AsArray().ToDictionary(p => (string)p!["name"]!, p => (bool)p!["networked"]!);
             Assert.True(all["Office_A4"]);
             Assert.False(all["Receipt_Raw"]);
+
+            // Adding a printer Windows already has at that address adds nothing; a shorter address
+            // is another printer, which only PowerShell could add (there is none here).
+            var add = await app.Send("POST", "/windows/printers/add", """{"ip":"10.1.2.34","name":"Front"}""");
+            Assert.Equal((200, "Office_A4"), (add.Status, (string?)add.Body["name"]));
+            add = await app.Send("POST", "/windows/printers/add", """{"ip":"10.1.2.3","name":"Front"}""");
+            Assert.Equal((500, "declined"), (add.Status, (string?)add.Body["outcome"]));
         }
         finally
         {
