@@ -75,15 +75,17 @@ public sealed class ProfileStore
 
     private readonly object _gate = new();
     private List<PrinterProfile> _list = Load();
+    // Set when printers.json was there but could not be read: the first save keeps it aside.
+    private static bool _unread;
 
     private static List<PrinterProfile> Load()
     {
         // A missing or unreadable file yields an empty list, so the utility still starts; the read
-        // error is only logged.
+        // error is logged, and an unreadable file is kept aside before the next save.
         try { return File.Exists(FilePath)
             ? System.Text.Json.JsonSerializer.Deserialize<List<PrinterProfile>>(File.ReadAllText(FilePath), Json) ?? new List<PrinterProfile>()
             : new List<PrinterProfile>(); }
-        catch (Exception ex) { Log.Write("printers.json read failed: " + ex.Message); return new List<PrinterProfile>(); }
+        catch (Exception ex) { Log.Write("printers.json read failed: " + ex.Message); _unread = true; return new List<PrinterProfile>(); }
     }
 
     /// <summary>
@@ -119,8 +121,14 @@ public sealed class ProfileStore
 
     private void Save()
     {
-        // Write errors are logged, not thrown, so the in-memory list can be ahead of the file.
-        try { Directory.CreateDirectory(UtilitySettings.Dir); File.WriteAllText(FilePath, System.Text.Json.JsonSerializer.Serialize(_list, Json)); }
+        // Write errors are logged, not thrown, so the in-memory list can be ahead of the file; until
+        // an unreadable file is copied aside (it may still be locked), nothing is written over it.
+        try
+        {
+            Directory.CreateDirectory(UtilitySettings.Dir);
+            if (_unread) { if (File.Exists(FilePath)) File.Copy(FilePath, $"{FilePath}.{DateTime.Now:yyyyMMdd-HHmmss}.unread"); _unread = false; }
+            File.WriteAllText(FilePath, System.Text.Json.JsonSerializer.Serialize(_list, Json));
+        }
         catch (Exception ex) { Log.Write("printers.json write failed: " + ex.Message); }
     }
 }

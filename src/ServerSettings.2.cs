@@ -110,6 +110,8 @@ public sealed class UtilitySettings
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
     };
     static readonly object SaveGate = new object();
+    // Set when settings.json was there but could not be read: the first save keeps it aside.
+    static bool Unread;
 
     public static UtilitySettings Load()
     {
@@ -118,10 +120,10 @@ public sealed class UtilitySettings
         try
         {
             // A missing or unreadable file falls through to a fresh instance with defaults rather
-            // than failing the start.
+            // than failing the start; an unreadable one is kept aside before the defaults are saved.
             if (File.Exists(FilePath)) s = JsonSerializer.Deserialize<UtilitySettings>(File.ReadAllText(FilePath), Json);
         }
-        catch (Exception ex) { Log.Write("settings read failed: " + ex.Message); }
+        catch (Exception ex) { Log.Write("settings read failed: " + ex.Message); Unread = true; }
         if (s == null) s = new UtilitySettings();
         // An address saved inside the counter moves to the top level only if that is empty or
         // still the default. It is then cleared and saved, so this runs once.
@@ -152,6 +154,8 @@ public sealed class UtilitySettings
             {
                 // Recreated here in case the folder was removed after EnsureDir ran.
                 Directory.CreateDirectory(Dir);
+                // Until this copy succeeds (the file may still be locked) nothing is written over it.
+                if (Unread) { if (File.Exists(FilePath)) File.Copy(FilePath, $"{FilePath}.{DateTime.Now:yyyyMMdd-HHmmss}.unread"); Unread = false; }
                 File.WriteAllText(FilePath, JsonSerializer.Serialize(this, Json));
             }
         }

@@ -45,6 +45,15 @@ public sealed class ServerTests(App app)
         Assert.Null(body["counter"]);
         Assert.Null(body["currentUser"]);
         Assert.Equal(UtilitySettings.DefaultApiBase, (string?)body["api"]);
+
+        // A file cut short is kept aside at the next start, before its defaults are saved over it.
+        var text = File.ReadAllText(UtilitySettings.FilePath);
+        File.WriteAllText(UtilitySettings.FilePath, text[..(text.Length / 2)]);
+        UtilitySettings.Load();
+        var kept = Directory.GetFiles(UtilitySettings.Dir, "settings.json.*.unread").Single();
+        Assert.Equal(text[..(text.Length / 2)], File.ReadAllText(kept));
+        File.Delete(kept);
+        File.WriteAllText(UtilitySettings.FilePath, text);
     }
 
     [Theory]
@@ -74,6 +83,13 @@ public sealed class ServerTests(App app)
         Assert.Equal(200, (await app.Send("POST", $"/profiles/{id}/delete")).Status);
         Assert.Equal(404, (await app.Send("DELETE", $"/profiles/{id}")).Status);
         Assert.Null(new ProfileStore().Get(id));
+
+        // A file cut short is kept aside when the printers read from it are next saved.
+        File.WriteAllText(Path.Combine(UtilitySettings.Dir, "printers.json"), """[{"id":"till","na""");
+        new ProfileStore().Upsert(new PrinterProfile { Name = "Bar" });
+        var kept = Directory.GetFiles(UtilitySettings.Dir, "printers.json.*.unread").Single();
+        Assert.Equal("""[{"id":"till","na""", File.ReadAllText(kept));
+        File.Delete(kept);
     }
 
     [Fact]
