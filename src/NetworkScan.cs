@@ -280,7 +280,11 @@ public static class NetworkScan
                 // Packets carrying no printer name or service are dropped, so that non-printer
                 // mDNS responders are not listed.
                 if (name is null && !ipp && !raw) continue;
-                found[addr] = new Found { Ip = addr, Name = name, Ipp = ipp, Raw = raw };
+                // A printer may answer in several packets; each adds to what the earlier ones said.
+                if (!found.TryGetValue(addr, out var x)) found[addr] = x = new Found { Ip = addr };
+                x.Name ??= name;
+                x.Ipp |= ipp;
+                x.Raw |= raw;
             }
             catch { }
         }
@@ -303,11 +307,12 @@ public static class NetworkScan
                 try
                 {
                     var u = new UdpClient(new IPEndPoint(n.Own, 0));
+                    // Listed at once, so it is disposed below even when this interface fails.
+                    sockets.Add(u);
                     // The multicast interface is set from our address on that network, so the
                     // query goes out of this interface and not the default route.
                     u.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, n.Own.GetAddressBytes());
                     await u.SendAsync(query, query.Length, new IPEndPoint(IPAddress.Parse("224.0.0.251"), 5353));
-                    sockets.Add(u);
                 }
                 catch (Exception ex) { Log.Write($"network scan: mDNS on {n.Own}: {ex.Message}"); }
             }

@@ -113,9 +113,10 @@ public sealed class Updater
             {
                 _waiting = true;
                 var later = new System.Windows.Forms.Timer { Interval = pressed ? 20_000 : 120_000 };
-                // State goes back to "idle" before the retry so the guard above lets it through;
-                // the retry keeps the original silent and pressed flags.
-                later.Tick += async (_, _) => { later.Stop(); later.Dispose(); _waiting = false; State = "idle"; await CheckAndApplyAsync(silent, pressed); };
+                // State goes back to "idle" before the retry so the guard above lets it through,
+                // unless a pressed check has started a download meanwhile; the retry keeps the
+                // original silent and pressed flags.
+                later.Tick += async (_, _) => { later.Stop(); later.Dispose(); _waiting = false; if (State == "waiting") State = "idle"; await CheckAndApplyAsync(silent, pressed); };
                 later.Start();
             }
             return "Waiting for printing to finish, then updating.";
