@@ -126,7 +126,7 @@ public sealed class ProfileStore
         try
         {
             Directory.CreateDirectory(UtilitySettings.Dir);
-            if (_unread) { if (File.Exists(FilePath)) File.Copy(FilePath, $"{FilePath}.{DateTime.Now:yyyyMMdd-HHmmss}.unread"); _unread = false; }
+            if (_unread) { UtilitySettings.KeepAside(FilePath); _unread = false; }
             File.WriteAllText(FilePath, System.Text.Json.JsonSerializer.Serialize(_list, Json));
         }
         catch (Exception ex) { Log.Write("printers.json write failed: " + ex.Message); }

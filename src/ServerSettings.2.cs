@@ -144,6 +144,12 @@ public sealed class UtilitySettings
         return s;
     }
 
+    /// <summary>Copies a file that could not be read to NAME.TIME.unread, before a save writes over it.</summary>
+    internal static void KeepAside(string path)
+    {
+        if (File.Exists(path)) File.Copy(path, $"{path}.{DateTime.Now:yyyyMMdd-HHmmss}.unread");
+    }
+
     /// <summary>Writes the settings file. Several threads may call this, so the
     /// write is serialised.</summary>
     public void Save()
@@ -155,7 +161,7 @@ public sealed class UtilitySettings
                 // Recreated here in case the folder was removed after EnsureDir ran.
                 Directory.CreateDirectory(Dir);
                 // Until this copy succeeds (the file may still be locked) nothing is written over it.
-                if (Unread) { if (File.Exists(FilePath)) File.Copy(FilePath, $"{FilePath}.{DateTime.Now:yyyyMMdd-HHmmss}.unread"); Unread = false; }
+                if (Unread) { KeepAside(FilePath); Unread = false; }
                 File.WriteAllText(FilePath, JsonSerializer.Serialize(this, Json));
             }
         }
