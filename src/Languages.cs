@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 
 namespace FenneRa.PrintUtility;
@@ -31,7 +28,7 @@ public sealed class MonoBitmap
     public byte[] Row(int y)
     {
         var row = new byte[Stride];
-        System.Array.Copy(Bits, y * Stride, row, 0, Stride);
+        Array.Copy(Bits, y * Stride, row, 0, Stride);
         return row;
     }
 }
@@ -55,7 +52,7 @@ public static class Languages
             "TSPL" => Tspl(bmp, p, copies),
             "ZPL" => Zpl(bmp, p, copies),
             "EPL" => Epl(bmp, p, copies),
-            _ => throw new System.InvalidOperationException(
+            _ => throw new InvalidOperationException(
                 $"Unknown printer language \"{language}\".")
         };
     }
@@ -74,7 +71,7 @@ public static class Languages
             o.AddRange(new byte[] { 0x1B, 0x61, 0x00 });           // left - page is pre-padded
             for (int y = 0; y < bmp.Height; y += maxRows)
             {
-                int h = System.Math.Min(maxRows, bmp.Height - y);
+                int h = Math.Min(maxRows, bmp.Height - y);
                 // GS v 0 gives width in bytes, not pixels, then height in rows, each as a low byte
                 // then high byte; the 255-row cap keeps the height byte small.
                 o.AddRange(new byte[]
@@ -111,17 +108,17 @@ public static class Languages
         double w = p.LabelW > 0 ? p.LabelW : p.WidthMm;
         // With no label height, the length follows the image at the profile's dpi, never under 10
         // mm; 812 rows at 203 dpi give 101.6 mm.
-        double h = p.LabelH > 0 ? p.LabelH : System.Math.Max(10, bmp.Height * 25.4 / p.Dpi);
+        double h = p.LabelH > 0 ? p.LabelH : Math.Max(10, bmp.Height * 25.4 / p.Dpi);
         header.Append($"SIZE {F(w)} mm,{F(h)} mm\r\n");
         header.Append($"GAP {F(p.GapMm)} mm,0 mm\r\n");
         if (p.LabelH > 0)
         {
             // Only labels get a feed limit of three label lengths, so a missed gap stops the feed
             // instead of running out the roll.
-            header.Append($"LIMITFEED {F(System.Math.Round(h * 3))} mm\r\n");
+            header.Append($"LIMITFEED {F(Math.Round(h * 3))} mm\r\n");
         }
-        header.Append($"DENSITY {System.Math.Clamp(p.Darkness, 0, 15)}\r\n");
-        header.Append($"SPEED {System.Math.Clamp(p.Speed, 1, 12)}\r\n");
+        header.Append($"DENSITY {Math.Clamp(p.Darkness, 0, 15)}\r\n");
+        header.Append($"SPEED {Math.Clamp(p.Speed, 1, 12)}\r\n");
         header.Append("DIRECTION 1,0\r\nREFERENCE 0,0\r\nCLS\r\n");
 
         var a = Encoding.ASCII.GetBytes(header.ToString());
@@ -130,7 +127,7 @@ public static class Languages
         var data = bmp.Bits.Select(x => (byte)~x).ToArray();
         // The binary bitmap must be followed by a line break before PRINT, and at least one copy
         // is always asked for.
-        var c = Encoding.ASCII.GetBytes($"\r\nPRINT 1,{System.Math.Max(1, copies)}\r\n");
+        var c = Encoding.ASCII.GetBytes($"\r\nPRINT 1,{Math.Max(1, copies)}\r\n");
         return a.Concat(b).Concat(data).Concat(c).ToArray();
     }
 
@@ -149,7 +146,7 @@ public static class Languages
 
         // Darkness is doubled onto the 0..30 scale; 8 becomes 16, and out-of-range values are
         // clamped after scaling.
-        int md = System.Math.Clamp((int)System.Math.Round(p.Darkness * 30.0 / 15), 0, 30);
+        int md = Math.Clamp((int)Math.Round(p.Darkness * 30.0 / 15), 0, 30);
         var z = new StringBuilder();
         z.Append("^XA");
         z.Append($"^MD{md}");
@@ -161,7 +158,7 @@ public static class Languages
         // ^GFA takes the total byte count twice, then the bytes per row, then the hex data, which
         // is why the length and the stride must match Bits.
         z.Append($"^FO0,0^GFA,{total},{total},{bmp.Stride},{hex}^FS");
-        z.Append($"^PQ{System.Math.Max(1, copies)}");
+        z.Append($"^PQ{Math.Max(1, copies)}");
         z.Append("^XZ");
         return Encoding.ASCII.GetBytes(z.ToString());
     }
@@ -177,16 +174,16 @@ public static class Languages
         header.Append($"q{bmp.Width}\n");
         // The gap is turned from millimetres into dots, with 16 dots as the floor; 3 mm at 203 dpi
         // is 24 dots.
-        int gap = (int)System.Math.Round(p.GapMm * p.Dpi / 25.4);
-        header.Append($"Q{bmp.Height},{System.Math.Max(gap, 16)}\n");
-        header.Append($"D{System.Math.Clamp(p.Darkness, 0, 15)}\n");
+        int gap = (int)Math.Round(p.GapMm * p.Dpi / 25.4);
+        header.Append($"Q{bmp.Height},{Math.Max(gap, 16)}\n");
+        header.Append($"D{Math.Clamp(p.Darkness, 0, 15)}\n");
         // EPL speed is clamped to 1..6, a narrower range than TSPL's 1..12.
-        header.Append($"S{System.Math.Clamp(p.Speed, 1, 6)}\n");
+        header.Append($"S{Math.Clamp(p.Speed, 1, 6)}\n");
         header.Append($"GW0,0,{bmp.Stride},{bmp.Height},");
         var a = Encoding.ASCII.GetBytes(header.ToString());
         // Inverted for the same reason as TSPL: GW prints clear bits black.
         var data = bmp.Bits.Select(x => (byte)~x).ToArray();
-        var b = Encoding.ASCII.GetBytes($"\nP{System.Math.Max(1, copies)}\n");
+        var b = Encoding.ASCII.GetBytes($"\nP{Math.Max(1, copies)}\n");
         return a.Concat(data).Concat(b).ToArray();
     }
 
@@ -203,7 +200,7 @@ public static class Languages
         // Dots per millimetre, 203 dpi when the profile has none.
         double dpm = (p.Dpi > 0 ? p.Dpi : 203) / 25.4;
         // Converts millimetres to dots for the test layout; 9 mm at 203 dpi is 72 dots.
-        int D(double mm) => (int)System.Math.Round(mm * dpm);
+        int D(double mm) => (int)Math.Round(mm * dpm);
         // The language is matched as given, without upper-casing, unlike Encode and Calibrate.
         return language switch
         {
@@ -212,13 +209,13 @@ public static class Languages
                 .Concat(new byte[] { 0x1B, 0x21, 0x00, 0x0A, 0x1B, 0x64, 0x02, 0x1D, 0x56, 0x42, 0x00 })
                 .ToArray(),
             "TSPL" => Encoding.ASCII.GetBytes(
-                $"SIZE {F(w)} mm,{F(h)} mm\r\nGAP {F(gapMm)} mm,0 mm\r\nLIMITFEED {F(System.Math.Round(h * 3))} mm\r\nDIRECTION 1,0\r\nCLS\r\n"
+                $"SIZE {F(w)} mm,{F(h)} mm\r\nGAP {F(gapMm)} mm,0 mm\r\nLIMITFEED {F(Math.Round(h * 3))} mm\r\nDIRECTION 1,0\r\nCLS\r\n"
                 + $"TEXT {D(2)},{D(2)},\"3\",0,1,1,\"FenneRa\"\r\nTEXT {D(2)},{D(9)},\"2\",0,1,1,\"TSPL works\"\r\nPRINT 1,1\r\n"),
             "ZPL" => Encoding.ASCII.GetBytes(
                 $"^XA^MNY^PW{D(w)}^LL{D(h)}^ML{D(h * 3)}^LH0,0^CF0,{D(4)}^FO{D(2)},{D(2)}^FDFenneRa^FS^CF0,{D(3)}^FO{D(2)},{D(9)}^FDZPL works^FS^PQ1^XZ"),
             "EPL" => Encoding.ASCII.GetBytes(
-                $"\r\nN\r\nq{D(w)}\r\nQ{D(h)},{System.Math.Max(D(gapMm), 16)}\r\nA{D(2)},{D(2)},0,4,1,1,N,\"FenneRa\"\r\nA{D(2)},{D(9)},0,3,1,1,N,\"EPL works\"\r\nP1\r\n"),
-            _ => throw new System.InvalidOperationException($"Unknown printer language \"{language}\".")
+                $"\r\nN\r\nq{D(w)}\r\nQ{D(h)},{Math.Max(D(gapMm), 16)}\r\nA{D(2)},{D(2)},0,4,1,1,N,\"FenneRa\"\r\nA{D(2)},{D(9)},0,3,1,1,N,\"EPL works\"\r\nP1\r\n"),
+            _ => throw new InvalidOperationException($"Unknown printer language \"{language}\".")
         };
     }
 
@@ -233,16 +230,16 @@ public static class Languages
         return language.ToUpperInvariant() switch
         {
             "TSPL" => Encoding.ASCII.GetBytes(
-                $"SIZE {F(w)} mm,{F(h)} mm\r\nGAP {F(p.GapMm)} mm,0 mm\r\nLIMITFEED {F(System.Math.Round(h * 3))} mm\r\nGAPDETECT\r\n"),
+                $"SIZE {F(w)} mm,{F(h)} mm\r\nGAP {F(p.GapMm)} mm,0 mm\r\nLIMITFEED {F(Math.Round(h * 3))} mm\r\nGAPDETECT\r\n"),
             // label height + gap
             "EPL" => Encoding.ASCII.GetBytes(
-                $"\nN\nQ{(int)System.Math.Round(h * p.Dpi / 25.4)},{System.Math.Max((int)System.Math.Round(p.GapMm * p.Dpi / 25.4), 16)}\n"),
+                $"\nN\nQ{(int)Math.Round(h * p.Dpi / 25.4)},{Math.Max((int)Math.Round(p.GapMm * p.Dpi / 25.4), 16)}\n"),
             // label length and maximum length, then ~JC to calibrate the media sensors.
             "ZPL" => Encoding.ASCII.GetBytes(
-                $"^XA^MNY^LL{(int)System.Math.Round(h * p.Dpi / 25.4)}^ML{(int)System.Math.Round(h * 3 * p.Dpi / 25.4)}^XZ~JC"),
+                $"^XA^MNY^LL{(int)Math.Round(h * p.Dpi / 25.4)}^ML{(int)Math.Round(h * 3 * p.Dpi / 25.4)}^XZ~JC"),
             // Only the three label languages measure their own roll; anything else fails loudly
             // rather than being handed a command it may not understand.
-            _ => throw new System.InvalidOperationException("Only label printers (TSPL, EPL, ZPL) can measure their roll.")
+            _ => throw new InvalidOperationException("Only label printers (TSPL, EPL, ZPL) can measure their roll.")
         };
     }
 

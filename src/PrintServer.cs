@@ -373,12 +373,12 @@ public sealed class PrintServer
                     // printer gets a result line for this document.
                     var named = _raw.Profiles.All.Where(p =>
                         winName is not null
-                            && (p.Transport is "driver" or "spooler" || FenneRa.PrintUtility.Sharing.IsPeerSheet(p))
+                            && (p.Transport is "driver" or "spooler" || Sharing.IsPeerSheet(p))
                             && string.Equals(p.Address, winName, StringComparison.OrdinalIgnoreCase)).ToList();
                     // A job that doesn't say takes the printer's own duplex
                     // switch; an explicit job duplex still wins.
                     if (job.Duplex is null)
-                        job.Duplex = named.FirstOrDefault(FenneRa.PrintUtility.Sharing.IsPeerSheet)?.Duplex;
+                        job.Duplex = named.FirstOrDefault(Sharing.IsPeerSheet)?.Duplex;
                     try
                     {
                         await PrintHere(job, named);
@@ -397,7 +397,7 @@ public sealed class PrintServer
                 {
                     // Printers other copies of FenneRa Print Utility are
                     // SHARING on the same network.
-                    var found = await FenneRa.PrintUtility.Sharing.FindAsync(settings.InstallId ?? "");
+                    var found = await Sharing.FindAsync(settings.InstallId ?? "");
                     await Write(res, 200, new { ok = true, found }, origin);
                     break;
                 }
@@ -453,8 +453,8 @@ public sealed class PrintServer
                     var list = JsonSerializer.SerializeToNode(_raw.Profiles.All, Json)!.AsArray();
                     // canShare is the whole sharing policy in one boolean.
                     var all = _raw.Profiles.All;
-                    for (var i = 0; i < list.Count; i++) list[i]!["canShare"] = FenneRa.PrintUtility.Sharing.Shareable(all[i]);
-                    var anyShared = all.Any(p => p.Shared && FenneRa.PrintUtility.Sharing.Shareable(p));
+                    for (var i = 0; i < list.Count; i++) list[i]!["canShare"] = Sharing.Shareable(all[i]);
+                    var anyShared = all.Any(p => p.Shared && Sharing.Shareable(p));
                     await Write(res, 200, new
                     {
                         profiles = list,
@@ -462,7 +462,7 @@ public sealed class PrintServer
                         // Unknown until the firewall state is known — never
                         // optimistic before.
                         firewall = (string?)(anyShared
-                            ? (FenneRa.PrintUtility.Sharing.FirewallState is { } open
+                            ? (Sharing.FirewallState is { } open
                                 ? (open ? "ok" : "blocked") : null)
                             : null),
                     }, origin);
@@ -599,7 +599,7 @@ public sealed class PrintServer
                     var html = TestPage(name);
                     await PrintHere(new PrintJob { Html = html, PrinterName = printer, Title = "FenneRa test page" },
                         _raw.Profiles.All.Where(p => printer is not null
-                            && FenneRa.PrintUtility.Sharing.IsPeerSheet(p)
+                            && Sharing.IsPeerSheet(p)
                             && string.Equals(p.Address, printer, StringComparison.OrdinalIgnoreCase)).ToList());
                     await Write(res, 200, new { ok = true }, origin);
                     break;
@@ -628,7 +628,7 @@ public sealed class PrintServer
 
                     var sp2 = _raw.Profiles.Get(sp.Groups[1].Value);
                     if (sp2 is null) { await Write(res, 404, new { ok = false, error = "no such printer" }, origin); break; }
-                    if (!FenneRa.PrintUtility.Sharing.Shareable(sp2))
+                    if (!Sharing.Shareable(sp2))
                     {
                         await Write(res, 400, new { ok = false, error = "Only a printer cabled to this PC can be shared. This one is on the network — add it on the other PCs directly (Add printer → Find)." }, origin);
                         break;
@@ -639,7 +639,7 @@ public sealed class PrintServer
                     string? fw = null;
                     if (shared)
                     {
-                        fw = FenneRa.PrintUtility.Sharing.EnsureFirewall();
+                        fw = Sharing.EnsureFirewall();
                         sp2.Shared = true;
                         sp2.SharePort ??= Sharing.FreePort(sp2.Id);   // keep it stable across toggles
                     }
@@ -727,12 +727,12 @@ public sealed class PrintServer
     /// </summary>
     private Task PrintHere(PrintJob job, IReadOnlyList<PrinterProfile> named)
     {
-        var peer = named.FirstOrDefault(FenneRa.PrintUtility.Sharing.IsPeerSheet);
+        var peer = named.FirstOrDefault(Sharing.IsPeerSheet);
         if (peer is null) return _print(job);
 
         job.Duplex ??= peer.Duplex;
         Log.Write($"print \"{job.Title ?? "document"}\" → {peer.Name} on {peer.Address}");
-        return FenneRa.PrintUtility.Sharing.SendHtmlAsync(peer.Address, job);
+        return Sharing.SendHtmlAsync(peer.Address, job);
     }
 
     // ── helpers ────────────────────────────────────────────────────
@@ -760,7 +760,7 @@ public sealed class PrintServer
         @page { margin: 6mm; } body { font-family: Arial, sans-serif; font-size: 12pt; }
         h1 { font-size: 16pt; margin: 0 0 6pt; } .dim { color: #555; font-size: 10pt; }</style></head><body>
         <h1>FenneRa Print Utility</h1>
-        <div>Test page — printed on <b>{{System.Net.WebUtility.HtmlEncode(printer)}}</b></div>
+        <div>Test page — printed on <b>{{WebUtility.HtmlEncode(printer)}}</b></div>
         <div class="dim">{{DateTime.Now:dd MMM yyyy, hh:mm tt}} · utility {{Version}}</div>
         </body></html>
         """;

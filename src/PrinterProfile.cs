@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -83,7 +80,7 @@ public sealed class ProfileStore
         // A missing or unreadable file yields an empty list, so the utility still starts; the read
         // error is logged, and an unreadable file is kept aside before the next save.
         try { return File.Exists(FilePath)
-            ? System.Text.Json.JsonSerializer.Deserialize<List<PrinterProfile>>(File.ReadAllText(FilePath), Json) ?? new List<PrinterProfile>()
+            ? JsonSerializer.Deserialize<List<PrinterProfile>>(File.ReadAllText(FilePath), Json) ?? new List<PrinterProfile>()
             : new List<PrinterProfile>(); }
         catch (Exception ex) { Log.Write("printers.json read failed: " + ex.Message); _unread = true; return new List<PrinterProfile>(); }
     }
@@ -127,7 +124,7 @@ public sealed class ProfileStore
         {
             Directory.CreateDirectory(UtilitySettings.Dir);
             if (_unread) { UtilitySettings.KeepAside(FilePath); _unread = false; }
-            File.WriteAllText(FilePath, System.Text.Json.JsonSerializer.Serialize(_list, Json));
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(_list, Json));
         }
         catch (Exception ex) { Log.Write("printers.json write failed: " + ex.Message); }
     }

@@ -58,8 +58,8 @@ internal sealed class TrayContext : ApplicationContext
         };
         try
         {
-            using var mine = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath ?? Application.ExecutablePath);
-            if (mine != null) _tray.Icon = (System.Drawing.Icon)mine.Clone();
+            using var mine = Icon.ExtractAssociatedIcon(Environment.ProcessPath ?? Application.ExecutablePath);
+            if (mine != null) _tray.Icon = (Icon)mine.Clone();
         }
         catch { }
         // Three exits from a failed bind: replace an older copy, stand down for a same-or-newer
@@ -134,7 +134,7 @@ internal sealed class TrayContext : ApplicationContext
         // Nothing was closed, so retrying the bind would only fail again.
         if (SelfInstall.CloseOthers(keepInstalled: true, newest: Updater.Current) == 0) return false;
         // Gives the closed copy time to release the socket before the retry.
-        System.Threading.Thread.Sleep(1_200);
+        Thread.Sleep(1_200);
         return true;
     }
 
@@ -205,7 +205,7 @@ internal sealed class TrayContext : ApplicationContext
         // Which counter — read live each time the menu opens.
         _counterLine = new ToolStripMenuItem(NotRegistered) { Enabled = false };
         _onlineLine = new ToolStripMenuItem("") { Enabled = false, Visible = false };
-        _supportLine = new ToolStripMenuItem("") { Enabled = false, Visible = false, ForeColor = System.Drawing.Color.FromArgb(0xB7, 0x1C, 0x1C) };
+        _supportLine = new ToolStripMenuItem("") { Enabled = false, Visible = false, ForeColor = Color.FromArgb(0xB7, 0x1C, 0x1C) };
         menu.Items.Add(_counterLine);
         menu.Items.Add(_onlineLine);
         menu.Items.Add(_supportLine);

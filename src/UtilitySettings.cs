@@ -104,7 +104,7 @@ public sealed class UtilitySettings
     /// <summary>
     /// Null members such as an unset Counter or CurrentUser are left out of the file entirely.
     /// </summary>
-    static readonly System.Text.Json.JsonSerializerOptions Json = new System.Text.Json.JsonSerializerOptions
+    static readonly JsonSerializerOptions Json = new JsonSerializerOptions
     {
         WriteIndented = true,
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
