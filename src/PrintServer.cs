@@ -419,9 +419,9 @@ public sealed class PrintServer
                         Process.Start(psi);
                         await Write(res, 200, new { ok = true }, origin);
                     }
-                    catch (Exception oe)
+                    catch (Exception ex)
                     {
-                        await Write(res, 500, new { ok = false, error = oe.Message }, origin);
+                        await Write(res, 500, new { ok = false, error = ex.Message }, origin);
                     }
                     break;
                 }
@@ -626,9 +626,9 @@ public sealed class PrintServer
                 {
                     if (Sharing is null) { await Write(res, 503, new { ok = false, error = "sharing is not running" }, origin); break; }
 
-                    var sp2 = _raw.Profiles.Get(sp.Groups[1].Value);
-                    if (sp2 is null) { await Write(res, 404, new { ok = false, error = "no such printer" }, origin); break; }
-                    if (!Sharing.Shareable(sp2))
+                    var prof = _raw.Profiles.Get(sp.Groups[1].Value);
+                    if (prof is null) { await Write(res, 404, new { ok = false, error = "no such printer" }, origin); break; }
+                    if (!Sharing.Shareable(prof))
                     {
                         await Write(res, 400, new { ok = false, error = "Only a printer cabled to this PC can be shared. This one is on the network — add it on the other PCs directly (Add printer → Find)." }, origin);
                         break;
@@ -640,15 +640,15 @@ public sealed class PrintServer
                     if (shared)
                     {
                         fw = Sharing.EnsureFirewall();
-                        sp2.Shared = true;
-                        sp2.SharePort ??= Sharing.FreePort(sp2.Id);   // keep it stable across toggles
+                        prof.Shared = true;
+                        prof.SharePort ??= Sharing.FreePort(prof.Id);   // keep it stable across toggles
                     }
-                    else sp2.Shared = false;
+                    else prof.Shared = false;
 
-                    _raw.Profiles.Upsert(sp2);
+                    _raw.Profiles.Upsert(prof);
                     Sharing.Apply();
-                    Log.Write($"{(shared ? "shared" : "unshared")} {sp2.Name}{(shared ? $" on port {sp2.SharePort} (firewall {fw})" : "")}");
-                    await Write(res, 200, new { ok = true, profile = sp2, firewall = fw }, origin);
+                    Log.Write($"{(shared ? "shared" : "unshared")} {prof.Name}{(shared ? $" on port {prof.SharePort} (firewall {fw})" : "")}");
+                    await Write(res, 200, new { ok = true, profile = prof, firewall = fw }, origin);
                     break;
                 }
 

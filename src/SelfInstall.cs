@@ -257,19 +257,19 @@ internal static class SelfInstall
         {
             string? path = null;
             try { path = p.MainModule?.FileName; } catch { }
-            var rv = VersionOfProcess(p);
+            var version = VersionOfProcess(p);
 
             bool isInstalled = path != null &&
                 string.Equals(path, InstalledExe, StringComparison.OrdinalIgnoreCase);
 
             // The installed copy is spared only when its running version is at least the newest;
             // an installed process older than its file on disk is closed and restarted.
-            if (keepInstalled && isInstalled && rv is not null && rv >= newest) continue;
+            if (keepInstalled && isInstalled && version is not null && version >= newest) continue;
             // A non-installed copy survives only when strictly newer; a copy whose version cannot
             // be read is always closed.
-            if (!isInstalled && rv is not null && rv > newest) continue;
+            if (!isInstalled && version is not null && version > newest) continue;
 
-            try { p.Kill(); p.WaitForExit(5000); closed++; Log.Write("closed an older copy " + (rv?.ToString(3) ?? "?") + " at " + (path ?? "?")); }
+            try { p.Kill(); p.WaitForExit(5000); closed++; Log.Write("closed an older copy " + (version?.ToString(3) ?? "?") + " at " + (path ?? "?")); }
             catch { }
         }
         return closed;

@@ -405,7 +405,7 @@ public sealed class SupportAgent
             tail = "(could not read the log: " + e.Message + ")";
         }
 
-        var s2 = _settings();
+        var settings = _settings();
         var info = new Dictionary<string, string>
         {
             ["utilityVersion"] = PrintServer.Version,
@@ -413,17 +413,17 @@ public sealed class SupportAgent
             ["windowsUser"] = Environment.UserName,
             ["windows"] = Environment.OSVersion.VersionString,
             ["dotnet"] = Environment.Version.ToString(),
-            ["port"] = s2.Port.ToString(),
-            ["server"] = s2.Api,
-            ["registered"] = string.IsNullOrWhiteSpace(s2.AccessKey) ? "no" : "yes",
-            ["counter"] = s2.Counter is null ? "none" : $"{s2.Counter.Name ?? s2.Counter.CounterId} · {s2.Counter.StoreName ?? s2.Counter.StoreId}",
-            ["signedIn"] = s2.CurrentUser?.Name ?? "nobody",
-            ["defaultPrinter"] = s2.DefaultPrinter ?? "(Windows default)",
-            ["billPrinter"] = s2.BillPrinterId ?? "-",
-            ["labelPrinter"] = s2.LabelPrinter ?? "-",
+            ["port"] = settings.Port.ToString(),
+            ["server"] = settings.Api,
+            ["registered"] = string.IsNullOrWhiteSpace(settings.AccessKey) ? "no" : "yes",
+            ["counter"] = settings.Counter is null ? "none" : $"{settings.Counter.Name ?? settings.Counter.CounterId} · {settings.Counter.StoreName ?? settings.Counter.StoreId}",
+            ["signedIn"] = settings.CurrentUser?.Name ?? "nobody",
+            ["defaultPrinter"] = settings.DefaultPrinter ?? "(Windows default)",
+            ["billPrinter"] = settings.BillPrinterId ?? "-",
+            ["labelPrinter"] = settings.LabelPrinter ?? "-",
             ["screens"] = System.Windows.Forms.Screen.AllScreens.Length.ToString(),
-            ["autoStart"] = s2.AutoStart ? "on" : "off",
-            ["autoUpdate"] = s2.AutoUpdate ? "on" : "off",
+            ["autoStart"] = settings.AutoStart ? "on" : "off",
+            ["autoUpdate"] = settings.AutoUpdate ? "on" : "off",
         };
 
         using var res = await Send(HttpMethod.Post, $"/devices/support/sessions/{s.SessionId}/log", new { commandId, tail, info });

@@ -252,11 +252,11 @@ internal sealed class TrayContext : ApplicationContext
         };
         menu.Items.Add(printers);
 
-        var auto_ = new ToolStripMenuItem("Start with Windows") { Checked = _settings.AutoStart, CheckOnClick = true };
+        var startWithWindows = new ToolStripMenuItem("Start with Windows") { Checked = _settings.AutoStart, CheckOnClick = true };
         // Saved before applying, so the choice persists even if the registry or task update then
         // fails.
-        auto_.CheckedChanged += (_, _) => { _settings.AutoStart = auto_.Checked; _settings.Save(); AutoStart.Apply(auto_.Checked); };
-        menu.Items.Add(auto_);
+        startWithWindows.CheckedChanged += (_, _) => { _settings.AutoStart = startWithWindows.Checked; _settings.Save(); AutoStart.Apply(startWithWindows.Checked); };
+        menu.Items.Add(startWithWindows);
 
         var test = new ToolStripMenuItem("Print a test page");
         test.Click += async (_, _) =>

@@ -59,19 +59,19 @@ foreach ($u in @('{ip}', 'http://{ip}:631/ipp/print', 'http://{ip}:631/ipp')) {{
   try {{ Add-Printer -Name '{want.Replace("'", "''")}' -IppURL $u; exit 0 }} catch {{ $last = $_ }}
 }}
 exit 3";
-        var env = Sharing.PowerShell(script, false);
-        Log.Write($"add printer {ip} as \"{want}\": exit {env}");
-        if (env == 2) return new("unsupported", null, "This Windows cannot add network printers by address.");
+        var exit = Sharing.PowerShell(script, false);
+        Log.Write($"add printer {ip} as \"{want}\": exit {exit}");
+        if (exit == 2) return new("unsupported", null, "This Windows cannot add network printers by address.");
 
         // Exit 3 and any other failure also trigger the elevated retry, not only a missing
         // administrator right.
-        if (env != 0) // not an administrator — one UAC prompt, then the same command again
+        if (exit != 0) // not an administrator — one UAC prompt, then the same command again
         {
-            env = Sharing.PowerShell(script, true);
-            Log.Write($"add printer {ip} as \"{want}\" (as administrator): exit {env}");
+            exit = Sharing.PowerShell(script, true);
+            Log.Write($"add printer {ip} as \"{want}\" (as administrator): exit {exit}");
             // -1 is taken as the refused UAC prompt.
-            if (env == -1) return new("declined", null, "Windows was not allowed to add the printer.");
-            if (env == 2) return new("unsupported", null, "This Windows cannot add network printers by address.");
+            if (exit == -1) return new("declined", null, "Windows was not allowed to add the printer.");
+            if (exit == 2) return new("unsupported", null, "This Windows cannot add network printers by address.");
         }
 
         // Success is judged by the printer now being present, not by the exit code.
