@@ -256,7 +256,7 @@ public sealed class PrintServer
                     if (u.ApiBase is not null)
                     {
                         var apiBase = string.IsNullOrWhiteSpace(u.ApiBase)
-                            ? "https://app.fennera.com/api"
+                            ? UtilitySettings.DefaultApiBase
                             : u.ApiBase.Trim();
                         if (apiBase != settings.ApiBase)
                         {
@@ -415,8 +415,7 @@ public sealed class PrintServer
                 {
                     try
                     {
-                        var psi = new ProcessStartInfo("ms-settings:printers") { UseShellExecute = true };
-                        Process.Start(psi);
+                        Process.Start(new ProcessStartInfo("ms-settings:printers") { UseShellExecute = true });
                         await Write(res, 200, new { ok = true }, origin);
                     }
                     catch (Exception ex)
@@ -430,8 +429,7 @@ public sealed class PrintServer
                 {
                     // Add a network printer to Windows by IP address and an
                     // optional display name.
-                    var body = await Body(req);
-                    var add = JsonSerializer.Deserialize<AddPrinterRequest>(body, Json);
+                    var add = JsonSerializer.Deserialize<AddPrinterRequest>(await Body(req), Json);
                     if (add is null || string.IsNullOrWhiteSpace(add.Ip))
                     {
                         await Write(res, 400, new { ok = false, error = "ip is required" }, origin);
@@ -461,10 +459,10 @@ public sealed class PrintServer
                         languages = Languages.All,
                         // Unknown until the firewall state is known — never
                         // optimistic before.
-                        firewall = (string?)(anyShared
+                        firewall = anyShared
                             ? (Sharing.FirewallState is { } open
                                 ? (open ? "ok" : "blocked") : null)
-                            : null),
+                            : null,
                     }, origin);
                     break;
                 }

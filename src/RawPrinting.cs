@@ -78,8 +78,7 @@ public sealed class RawPrinting
             {
                 // A page wider than the roll is zoomed down to the roll's width.
                 double factor = p.WidthMm / job.PageWidthMm;
-                string factorS = factor.ToString("0.####", CultureInfo.InvariantCulture);
-                string sheet = $"<style>body{{zoom:{factorS}}}</style>";
+                string sheet = $"<style>body{{zoom:{factor.ToString("0.####", CultureInfo.InvariantCulture)}}}</style>";
                 int head = html.IndexOf("<head>", StringComparison.OrdinalIgnoreCase);
                 html = head >= 0 ? html.Insert(head + "<head>".Length, sheet) : sheet + html;
             }

@@ -421,12 +421,12 @@ exit 0", elevated: true);
 	{
 		try
 		{
-			var r = PowerShell(@"
+			var r = PowerShell($@"
 $ErrorActionPreference = 'SilentlyContinue'
-$ok = @(Get-NetFirewallRule -DisplayName 'FenneRa Print Utility — shared printer ports' | Where-Object { $_.Enabled -eq 'True' }).Count -ge 2
-$blk = @(Get-NetFirewallApplicationFilter | Where-Object { $_.Program -like '*MelraTia*' } | Get-NetFirewallRule | Where-Object { $_.Enabled -eq 'True' -and $_.Direction -eq 'Inbound' -and $_.Action -eq 'Block' }).Count
-if ($ok -and $blk -eq 0) { exit 0 } else { exit 3 }", elevated: false);
-			_firewall = r switch { 0 => true, 3 => false, _ => (bool?)null };
+$ok = @(Get-NetFirewallRule -DisplayName '{PortRule}' | Where-Object {{ $_.Enabled -eq 'True' }}).Count -ge 2
+$blk = @(Get-NetFirewallApplicationFilter | Where-Object {{ $_.Program -like '*MelraTia*' }} | Get-NetFirewallRule | Where-Object {{ $_.Enabled -eq 'True' -and $_.Direction -eq 'Inbound' -and $_.Action -eq 'Block' }}).Count
+if ($ok -and $blk -eq 0) {{ exit 0 }} else {{ exit 3 }}", elevated: false);
+			_firewall = r switch { 0 => true, 3 => false, _ => null };
 			return _firewall;
 		}
 		catch (Exception e) { Log.Write("firewall check: " + e.Message); return null; }

@@ -353,7 +353,7 @@ internal static class AutoStart
         try
         {
             if (on) RegisterTask(exe);
-            else RunSchtasks(@"/Delete /TN ""FenneRa Print Utility"" /F");
+            else RunSchtasks($@"/Delete /TN ""{TaskName}"" /F");
         }
         catch (Exception ex) { Log.Write("autostart (task): " + ex.Message); }
     }
