@@ -139,20 +139,17 @@ public sealed class CheckIn
         // with.
         string key = s.AccessKey!,
             api = s.Api!,
-            id = s.InstallId!,
-            host = Environment.MachineName,
             version = PrintServer.Version,
             userName = Environment.UserName;
 
-        // Process uptime, not machine uptime; 0 when the start time cannot be read.
-        long uptime = UptimeSec();
         var body = new
         {
-            installId = id,
-            hostname = host,
+            installId = s.InstallId,
+            hostname = Environment.MachineName,
             version,
             userName,
-            uptimeSec = uptime,
+            // Process uptime, not machine uptime; 0 when the start time cannot be read.
+            uptimeSec = UptimeSec(),
             currentUser = s.CurrentUser is { } cu ? new { id = cu.Id, name = cu.Name } : null,
             printers = _profiles.All.Select(p =>
                 {
