@@ -70,7 +70,8 @@ public sealed class CheckInTests(App app, FenneRaServer server) : IClassFixture<
 
         await server.Call("POST", "/operator/keys/k-counter", """{"counter":{"id":"c9","name":"Till 3"}}""");
         await app.Send("POST", "/support/wake", "");
-        await Wait.Until(() => Task.FromResult(UtilitySettings.Load().Counter?.Name == "Till 3" ? "" : null), "the new name in settings.json");
+        // Read plainly: Load would save defaults over a file it catches half written.
+        await Wait.Until(() => Task.FromResult(File.ReadAllText(UtilitySettings.FilePath).Contains("\"Till 3\"") ? "" : null), "the new name in settings.json");
         Assert.Equal("Main", UtilitySettings.Load().Counter.StoreName);
 
         await server.Call("POST", "/operator/keys/k-counter", """{"counter":null}""");
