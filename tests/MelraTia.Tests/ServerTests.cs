@@ -47,6 +47,8 @@ public sealed class ServerTests(App app)
         Assert.Equal(UtilitySettings.DefaultApiBase, (string?)body["api"]);
 
         // A file cut short is kept aside at the next start, before its defaults are saved over it.
+        // Copies an earlier test's Load caught half written go first.
+        foreach (var stale in Directory.GetFiles(UtilitySettings.Dir, "settings.json.*.unread")) File.Delete(stale);
         var text = File.ReadAllText(UtilitySettings.FilePath);
         File.WriteAllText(UtilitySettings.FilePath, text[..(text.Length / 2)]);
         UtilitySettings.Load();
