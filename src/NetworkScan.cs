@@ -96,15 +96,9 @@ public static class NetworkScan
             if (!found.TryGetValue(ip, out var x)) found[ip] = x = new Found { Ip = ip };
             x.Ipp = true;
         }
-        foreach (var (ip, f) in direct.Result)
-        {
-            if (!found.TryGetValue(ip, out var x)) found[ip] = x = new Found { Ip = ip };
-            // A name found over multicast wins; a unicast reply only fills a missing name and adds
-            // service flags.
-            x.Name ??= f.Name;
-            x.Ipp |= f.Ipp;
-            x.Raw |= f.Raw;
-        }
+        // A name found over multicast wins; a unicast reply only fills a missing name and adds
+        // service flags.
+        foreach (var (ip, f) in direct.Result) Add(found, ip, f.Name, f.Ipp, f.Raw);
 
         // Our own addresses open 9100 for printing, so port knock puts the computer itself on
         // the list as a printer. It should never be one.
@@ -280,11 +274,7 @@ public static class NetworkScan
                 // Packets carrying no printer name or service are dropped, so that non-printer
                 // mDNS responders are not listed.
                 if (name is null && !ipp && !raw) continue;
-                // A printer may answer in several packets; each adds to what the earlier ones said.
-                if (!found.TryGetValue(addr, out var x)) found[addr] = x = new Found { Ip = addr };
-                x.Name ??= name;
-                x.Ipp |= ipp;
-                x.Raw |= raw;
+                Add(found, addr, name, ipp, raw);
             }
             catch { }
         }
@@ -331,13 +321,7 @@ public static class NetworkScan
                         var addr = (r.RemoteEndPoint.Address.IsIPv4MappedToIPv6 ? r.RemoteEndPoint.Address.MapToIPv4() : r.RemoteEndPoint.Address).ToString();
                         var (name, ipp, raw) = Read(r.Buffer);
                         if (name is null && !ipp && !raw) continue;
-                        lock (found)
-                        {
-                            if (!found.TryGetValue(addr, out var x)) found[addr] = x = new Found { Ip = addr };
-                            x.Name ??= name;
-                            x.Ipp |= ipp;
-                            x.Raw |= raw;
-                        }
+                        lock (found) Add(found, addr, name, ipp, raw);
                     }
                     catch { /* not DNS at all; ignore the packet */ }
                 }
@@ -346,6 +330,16 @@ public static class NetworkScan
         finally { foreach (var u in sockets) u.Dispose(); }
 
         return found;
+    }
+
+    /// <summary>A printer may answer in several packets; each adds to what the earlier ones said:
+    /// the first name stays, and the services add up.</summary>
+    static void Add(Dictionary<string, Found> found, string ip, string? name, bool ipp, bool raw)
+    {
+        if (!found.TryGetValue(ip, out var x)) found[ip] = x = new Found { Ip = ip };
+        x.Name ??= name;
+        x.Ipp |= ipp;
+        x.Raw |= raw;
     }
 
     /// <summary>One question per printer service.</summary>
