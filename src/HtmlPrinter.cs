@@ -74,7 +74,7 @@ public sealed class HtmlPrinter : IDisposable
     }
 
     /// <summary>The queue's own key, where Windows keeps its port and attributes; null when there is none.</summary>
-    private static RegistryKey? QueueKey(string name)
+    internal static RegistryKey? QueueKey(string name)
         => Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Print\Printers\" + name);
 
     /// <summary>True when the queue is set to "use printer offline" (PRINTER_ATTRIBUTE_WORK_OFFLINE).</summary>

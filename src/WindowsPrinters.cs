@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
-using Microsoft.Win32;
 
 namespace FenneRa.PrintUtility;
 
@@ -26,7 +25,7 @@ public static class WindowsPrinters
         {
             try
             {
-                using var k = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Print\Printers\" + n);
+                using var k = HtmlPrinter.QueueKey(n);
                 if (Regex.IsMatch(k?.GetValue("Port") as string ?? "", $@"(?<![\da-f.]){Regex.Escape(ip)}(?![\da-f.])", RegexOptions.IgnoreCase)) return n;
             }
             catch { }
